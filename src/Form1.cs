@@ -232,11 +232,13 @@ namespace 넷페인트서버
 		private System.IO.StreamReader m_reader = null;
 		private System.IO.StreamWriter m_writer = null;
 		private System.Threading.Thread reader = null;
+		private System.Net.EndPoint m_endPoint = null; // 접속할 때의 주소 (소켓이 끊긴 뒤에도 쓰입니다)
 		
 		private bool flag = false;
 		public Supporter(System.Net.Sockets.Socket socket)
 		{
 			m_socket = socket;
+			m_endPoint = socket.RemoteEndPoint;
 		
 			try
 			{
@@ -424,6 +426,7 @@ namespace 넷페인트서버
 			} // end while
 			
 			Form1.room.RemoveSupporter(this);
+			CloseConnection();
 		}
 
 		public void Send(string msg)
@@ -447,7 +450,7 @@ namespace 넷페인트서버
 
 		public override string ToString()
 		{
-			return m_socket.RemoteEndPoint.ToString();
+			return m_endPoint.ToString();
 		}
 		static Mutex mtx = new Mutex(false, "vote"); // 투표용 뮤텍스
 	}

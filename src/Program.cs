@@ -14,6 +14,7 @@ namespace 넷페인트서버
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
 			Application.Run(new Form1());
+			Environment.Exit(0); // 접속 스레드와 클라이언트 스레드가 남아 있어도 프로그램을 끝냅니다.
 		}
 	}
 	
