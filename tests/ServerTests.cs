@@ -65,7 +65,6 @@ public class ServerTests : IDisposable
 
 		Client b = Join();
 		b.Expect("02 1,1,2,2", "06 3");
-		Assert.Contains("새로운 접속 " + Ip + ":", form.richTextBox1.Text);
 	}
 
 	[Fact]
@@ -139,9 +138,10 @@ public class ServerTests : IDisposable
 	{
 		Client a = Join(), b = Join();
 		a.Send("5001");
+		Both(a, b, "50[" + Ip + "] 님이 그림맞추기 게임을 제안했습니다.");
 		a.Send("5100");
 		b.Send("5100");
-		Both(a, b, "50[" + Ip + "] 님이 그림맞추기 게임을 제안했습니다.", "00찬성 2표, 반대 0표로 과반수를 넘었습니다.", "0300", "00그림맞추기 게임 시작.", "6000", "6200");
+		Both(a, b, "00찬성 2표, 반대 0표로 과반수를 넘었습니다.", "0300", "00그림맞추기 게임 시작.", "6000", "6200");
 		a.Expect("61");
 		Both(a, b, "00[" + Ip + "] 님 차례입니다.");
 
@@ -178,11 +178,15 @@ public class ServerTests : IDisposable
 	Client Join()
 	{
 		Client c = new Client(port);
+		string joined = "00[" + Ip + "] 님이 들어오셨습니다.";
+		string users = "01" + string.Join(",", Repeat(Ip, clients.FindAll(x => !x.Left).Count + 1));
 		foreach (Client other in clients)
 			if (!other.Left)
-				other.Expect("00[" + Ip + "] 님이 들어오셨습니다.", "01" + string.Join(",", Repeat(Ip, clients.FindAll(x => !x.Left).Count + 1)));
+				other.Expect(joined, users);
 		clients.Add(c);
-		c.Expect("00[" + Ip + "] 님이 들어오셨습니다.", "01" + string.Join(",", Repeat(Ip, clients.FindAll(x => !x.Left).Count)));
+		c.Expect(joined, users);
+		// AddSupporter(그림 기록 보내기)와 그 뒤의 접속 로그가 끝난 다음에 보내야 순서가 정해집니다.
+		WaitFor(() => form.richTextBox1.Text.Split(new[] { "새로운 접속 " + Ip + ":" }, StringSplitOptions.None).Length == clients.Count + 1);
 		return c;
 	}
 
@@ -212,9 +216,16 @@ public class ServerTests : IDisposable
 
 	static void WaitFor(Func<bool> done)
 	{
-		for (int i = 0; i < 100 && !done(); i++)
+		for (int i = 0; i < 100 && !Try(done); i++)
 			Thread.Sleep(50);
 		Assert.True(done());
+	}
+
+	// Mono 의 RichTextBox 는 다른 스레드가 쓰는 중에 읽으면 예외를 냅니다.
+	static bool Try(Func<bool> done)
+	{
+		try { return done(); }
+		catch (NullReferenceException) { return false; }
 	}
 
 	// 넷페인트 클라이언트 역할: 127.0.0.1 로 접속해 한 줄씩 보내고 읽습니다.
