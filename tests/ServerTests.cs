@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -179,7 +180,7 @@ public class ServerTests : IDisposable
 	{
 		Client c = new Client(port);
 		string joined = "00[" + Ip + "] 님이 들어오셨습니다.";
-		string users = "01" + string.Join(",", Repeat(Ip, clients.FindAll(x => !x.Left).Count + 1));
+		string users = "01" + string.Join(",", Enumerable.Repeat(Ip, clients.FindAll(x => !x.Left).Count + 1));
 		foreach (Client other in clients)
 			if (!other.Left)
 				other.Expect(joined, users);
@@ -188,14 +189,6 @@ public class ServerTests : IDisposable
 		// AddSupporter(그림 기록 보내기)와 그 뒤의 접속 로그가 끝난 다음에 보내야 순서가 정해집니다.
 		WaitFor(() => form.richTextBox1.Text.Split(new[] { "새로운 접속 " + Ip + ":" }, StringSplitOptions.None).Length == clients.Count + 1);
 		return c;
-	}
-
-	static string[] Repeat(string s, int n)
-	{
-		string[] a = new string[n];
-		for (int i = 0; i < n; i++)
-			a[i] = s;
-		return a;
 	}
 
 	static void Both(Client a, Client b, params string[] lines)
