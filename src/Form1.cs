@@ -64,6 +64,11 @@ namespace 넷페인트서버
 
 		public void AppendRichText(string txt)
 		{
+			if (InvokeRequired) // 다른 스레드에서 부르면 UI 스레드에서 씁니다.
+			{
+				Invoke(new Action<string>(AppendRichText), txt);
+				return;
+			}
 			richTextBox1.Text += txt;
 			richTextBox1.SelectionStart = richTextBox1.Text.Length;
 			richTextBox1.ScrollToCaret();
@@ -76,23 +81,35 @@ namespace 넷페인트서버
 			{
 				// 소켓을 초기화합니다.
 				IPAddress addr = new IPAddress(0);
-				listener = new TcpListener(addr, Convert.ToInt32(textBox1.Text));
+				MethodInvoker start = delegate // 컨트롤은 UI 스레드에서 다룹니다.
+				{
+					listener = new TcpListener(addr, Convert.ToInt32(textBox1.Text));
 
-				listener.Start();
-				AppendRichText("서버를 시작합니다.\r\n");
-				textBox1.Enabled = false;
-				button1.Enabled = false;
-				button2.Enabled = true;
+					listener.Start();
+					AppendRichText("서버를 시작합니다.\r\n");
+					textBox1.Enabled = false;
+					button1.Enabled = false;
+					button2.Enabled = true;
+				};
+				if (InvokeRequired) Invoke(start); else start();
 				
 				while (!Start_Service)
 				{
 					// Client 에서 연결 요청 올때까지 대기...
 					Socket s = listener.AcceptSocket();
-					if (s.Connected)
+					try
 					{
-						Supporter client = new Supporter(s);
-						room.AddSupporter(client);
-						AppendRichText("새로운 접속 "+ s.RemoteEndPoint+"\r\n");
+						if (s.Connected)
+						{
+							Supporter client = new Supporter(s);
+							room.AddSupporter(client);
+							client.reader.Start(); // 방에 들어간 뒤에 읽기 시작합니다.
+							AppendRichText("새로운 접속 "+ client+"\r\n");
+						}
+					}
+					catch
+					{
+						s.Close(); // 이 접속만 닫고 다음 접속을 기다립니다.
 					}
 				}
 			} 
@@ -104,7 +121,8 @@ namespace 넷페인트서버
 
 		private void button2_Click(object sender, System.EventArgs e)
 		{
-			room.PosList.Clear();
+			lock (room.PosList.SyncRoot)
+				room.PosList.Clear();
 			room.SendAll("0300"); // 화면 지우기
 			AppendRichText("화면을 지웟습니다.\r\n");
 			room.SendAll("00서버관리자가 화면을 지웟습니다.");
@@ -146,11 +164,13 @@ namespace 넷페인트서버
 					client.Send(PosList[i].ToString());
 				}
 			}
-			Persons++;
+			Interlocked.Increment(ref Persons);
 		}
 
 		public void RemoveSupporter(Supporter client)
 		{
+			if(Form1.isGmae1 && client == NowTurn)
+				Game1NextTurn(); // 그리던 사람이 나가면 다음 사람 차례로 넘깁니다.
 			lock ( list.SyncRoot )
 			{
 				list.Remove(client);
@@ -159,7 +179,7 @@ namespace 넷페인트서버
 			string str = "00[" + client.ToString().Substring(0,client.ToString().LastIndexOf(':')) + "] 님이 나가셨습니다.";
 			SendAll(str);
 			SendAllUserList();
-			Persons--;
+			Interlocked.Decrement(ref Persons);
 			if(Form1.isVote)
 			{
 				SendAll("00투표취소!");
@@ -231,7 +251,7 @@ namespace 넷페인트서버
 		private System.Net.Sockets.NetworkStream m_stream = null;
 		private System.IO.StreamReader m_reader = null;
 		private System.IO.StreamWriter m_writer = null;
-		private System.Threading.Thread reader = null;
+		public System.Threading.Thread reader = null;
 		private System.Net.EndPoint m_endPoint = null; // 접속할 때의 주소 (소켓이 끊긴 뒤에도 쓰입니다)
 		
 		private bool flag = false;
@@ -247,7 +267,6 @@ namespace 넷페인트서버
 				m_reader = new System.IO.StreamReader(m_stream);
 			
 				reader = new Thread(new ThreadStart(Receive));
-				reader.Start();
 			}
 			catch  
 			{
@@ -275,7 +294,9 @@ namespace 넷페인트서버
 						{
 							Form1.room.SendAll("00["+ this.ToString().Substring(0,this.ToString().LastIndexOf(':')) +"] "+str.Substring(2));
 							Form1.room.SendAll("00{{" + this.ToString().Substring(0,this.ToString().LastIndexOf(':')) + "}} 님 정답입니다! ");
-							Form1.room.PosList.Clear();
+							Form1.Game1_Result = null; // 다음 사람이 새 답을 정할 때까지 정답은 없습니다.
+							lock (Form1.room.PosList.SyncRoot)
+								Form1.room.PosList.Clear();
 							Form1.room.SendAll("0300"); // 화면 지우기
 							Form1.room.Game1NextTurn();
 							continue;
@@ -377,7 +398,8 @@ namespace 넷페인트서버
 
 								if(Form1.VoteType == "01") // 그림맞추기 게임
 								{
-									Form1.room.PosList.Clear();
+									lock (Form1.room.PosList.SyncRoot)
+										Form1.room.PosList.Clear();
 									Form1.room.SendAll("0300"); // 화면 지우기
 									Form1.f1.AppendRichText("그림맞추기 게임 시작.\r\n");
 									Form1.room.SendAll("00그림맞추기 게임 시작.");
@@ -387,14 +409,16 @@ namespace 넷페인트서버
 								}
 								else if(Form1.VoteType == "02") // 화면지우기
 								{
-									Form1.room.PosList.Clear();
+									lock (Form1.room.PosList.SyncRoot)
+										Form1.room.PosList.Clear();
 									Form1.room.SendAll("0300"); // 화면 지우기
 									Form1.f1.AppendRichText("화면을 지웟습니다.\r\n");
 									Form1.room.SendAll("00화면을 지웟습니다.");
 								}
 								else if(Form1.VoteType == "03") // 다 함께 그리기
 								{
-									Form1.room.PosList.Clear();
+									lock (Form1.room.PosList.SyncRoot)
+										Form1.room.PosList.Clear();
 									Form1.room.SendAll("0300"); // 화면 지우기
 									Form1.room.SendAll("6300");
 									Form1.f1.AppendRichText("다 함께 그리기 시작.\r\n");
@@ -422,6 +446,7 @@ namespace 넷페인트서버
 				catch 
 				{
 					flag = true;
+					try { mtx.ReleaseMutex(); } catch (ApplicationException) { } // 투표 처리 중이었다면 뮤텍스를 놓습니다.
 				}
 			} // end while
 			
@@ -431,8 +456,15 @@ namespace 넷페인트서버
 
 		public void Send(string msg)
 		{
-			m_writer.WriteLine(msg);
-			m_writer.Flush();
+			try
+			{
+				m_writer.WriteLine(msg);
+				m_writer.Flush();
+			}
+			catch
+			{
+				// 끊긴 클라이언트는 자기 수신 스레드가 RemoveSupporter 로 정리합니다.
+			}
 		}
 
 		public void CloseConnection()

@@ -66,6 +66,15 @@ public class ServerTests : IDisposable
 
 		Client b = Join();
 		b.Expect("02 1,1,2,2", "06 3");
+
+		// 접속하자마자 끊는 클라이언트가 있어도 다음 접속을 받고, 끊긴 사람은 사람 수에 남지 않습니다.
+		for (int i = 0; i < 20; i++)
+			new Client(port).Reset();
+		Client c = new Client(port);
+		c.Send("00다음");
+		c.Skip("00[" + Ip + "] 다음");
+		WaitFor(() => Form1.room.Persons == 3);
+		c.Reset();
 	}
 
 	[Fact]
@@ -152,6 +161,8 @@ public class ServerTests : IDisposable
 		Both(a, b, "00[" + Ip + "] 사과", "00{{" + Ip + "}} 님 정답입니다! ", "0300", "6200");
 		b.Expect("61");
 		Both(a, b, "00[" + Ip + "] 님 차례입니다.");
+		a.Send("00사과"); // 맞힌 답은 다음 답이 정해질 때까지 정답이 아닙니다.
+		Both(a, b, "00[" + Ip + "] 사과");
 
 		b.Send("71"); // 마지막 사람 다음은 처음 사람
 		Both(a, b, "6200");
@@ -160,6 +171,11 @@ public class ServerTests : IDisposable
 
 		Client c = Join();
 		c.Expect("6000");
+
+		a.Leave(); // 그리던 사람이 나가면 다음 사람 차례
+		Both(b, c, "6200");
+		b.Expect("61");
+		Both(b, c, "00[" + Ip + "] 님 차례입니다.", "00[" + Ip + "] 님이 나가셨습니다.");
 	}
 
 	[Fact]
@@ -186,7 +202,7 @@ public class ServerTests : IDisposable
 				other.Expect(joined, users);
 		clients.Add(c);
 		c.Expect(joined, users);
-		// AddSupporter(그림 기록 보내기)와 그 뒤의 접속 로그가 끝난 다음에 보내야 순서가 정해집니다.
+		// 접속 로그가 써진 다음에 보내야 로그의 순서가 정해집니다.
 		WaitFor(() => form.richTextBox1.Text.Split(new[] { "새로운 접속 " + Ip + ":" }, StringSplitOptions.None).Length == clients.Count + 1);
 		return c;
 	}
@@ -246,6 +262,14 @@ public class ServerTests : IDisposable
 		{
 			foreach (string line in lines)
 				Assert.Equal(line, reader.ReadLine());
+		}
+
+		// line 이 올 때까지 다른 줄은 건너뜁니다.
+		public void Skip(string line)
+		{
+			string got;
+			while ((got = reader.ReadLine()) != line)
+				Assert.NotNull(got);
 		}
 
 		// 보내기를 닫고, 서버가 연결을 닫을 때까지 읽습니다.
