@@ -18,7 +18,7 @@ namespace 넷페인트서버
 		public static string VoteType ="";
 
 		public static bool isVote = false;
-		public static bool isGmae1 = false;
+		public static bool isGame1 = false;
 		
 		public static string Game1_Result;
 
@@ -152,7 +152,7 @@ namespace 넷페인트서버
 			SendAll(str);
 			SendAllUserList();
 
-			if(Form1.isGmae1)
+			if(Form1.isGame1)
 			{
 				client.Send("6000");
 			}
@@ -169,7 +169,7 @@ namespace 넷페인트서버
 
 		public void RemoveSupporter(Supporter client)
 		{
-			if(Form1.isGmae1 && client == NowTurn)
+			if(Form1.isGame1 && client == NowTurn)
 				Game1NextTurn(); // 그리던 사람이 나가면 다음 사람 차례로 넘깁니다.
 			lock ( list.SyncRoot )
 			{
@@ -290,7 +290,7 @@ namespace 넷페인트서버
 					
 					if(code == "00") // 채팅내용일때
 					{
-						if(Form1.isGmae1 &&str.Substring(2) == Form1.Game1_Result)
+						if(Form1.isGame1 &&str.Substring(2) == Form1.Game1_Result)
 						{
 							Form1.room.SendAll("00["+ this.ToString().Substring(0,this.ToString().LastIndexOf(':')) +"] "+str.Substring(2));
 							Form1.room.SendAll("00{{" + this.ToString().Substring(0,this.ToString().LastIndexOf(':')) + "}} 님 정답입니다! ");
@@ -404,7 +404,7 @@ namespace 넷페인트서버
 									Form1.f1.AppendRichText("그림맞추기 게임 시작.\r\n");
 									Form1.room.SendAll("00그림맞추기 게임 시작.");
 									Form1.room.SendAll("6000"); // 제시어 입력
-									Form1.isGmae1 = true;
+									Form1.isGame1 = true;
 									Form1.room.Game1NextTurn();
 								}
 								else if(Form1.VoteType == "02") // 화면지우기

@@ -11,7 +11,7 @@ using System.Windows.Forms;
 using Xunit;
 using 넷페인트서버;
 
-// Form1 의 상태(room, isVote, isGmae1 ...)는 static 이므로 테스트는 한 클래스에서 차례로 돕니다.
+// Form1 의 상태(room, isVote, isGame1 ...)는 static 이므로 테스트는 한 클래스에서 차례로 돕니다.
 public class ServerTests : IDisposable
 {
 	const string Ip = "127.0.0.1";
@@ -23,7 +23,7 @@ public class ServerTests : IDisposable
 	{
 		Form1.room = new Room();
 		Form1.isVote = false;
-		Form1.isGmae1 = false;
+		Form1.isGame1 = false;
 		Form1.Game1_Result = null;
 
 		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
