@@ -103,7 +103,7 @@ namespace 넷페인트서버
 						{
 							Supporter client = new Supporter(s);
 							room.AddSupporter(client);
-							client.reader.Start(); // 방에 들어간 뒤에 읽기 시작합니다.
+							client.receiveThread.Start(); // 방에 들어간 뒤에 읽기 시작합니다.
 							AppendRichText("새로운 접속 "+ client+"\r\n");
 						}
 					}
@@ -251,10 +251,10 @@ namespace 넷페인트서버
 		private System.Net.Sockets.NetworkStream m_stream = null;
 		private System.IO.StreamReader m_reader = null;
 		private System.IO.StreamWriter m_writer = null;
-		public System.Threading.Thread reader = null;
+		public System.Threading.Thread receiveThread = null;
 		private System.Net.EndPoint m_endPoint = null; // 접속할 때의 주소 (소켓이 끊긴 뒤에도 쓰입니다)
 		
-		private bool flag = false;
+		private bool disconnected = false;
 		public Supporter(System.Net.Sockets.Socket socket)
 		{
 			m_socket = socket;
@@ -266,7 +266,7 @@ namespace 넷페인트서버
 				m_writer = new System.IO.StreamWriter(m_stream);
 				m_reader = new System.IO.StreamReader(m_stream);
 			
-				reader = new Thread(new ThreadStart(Receive));
+				receiveThread = new Thread(new ThreadStart(Receive));
 			}
 			catch  
 			{
@@ -277,7 +277,7 @@ namespace 넷페인트서버
 		public void Receive()
 		{
 			
-			while (!flag)
+			while (!disconnected)
 			{
 				try
 				{
@@ -445,7 +445,7 @@ namespace 넷페인트서버
 				} 
 				catch 
 				{
-					flag = true;
+					disconnected = true;
 					try { mtx.ReleaseMutex(); } catch (ApplicationException) { } // 투표 처리 중이었다면 뮤텍스를 놓습니다.
 				}
 			} // end while
