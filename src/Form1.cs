@@ -80,10 +80,9 @@ namespace 넷페인트서버
 			try
 			{
 				// 소켓을 초기화합니다.
-				IPAddress addr = new IPAddress(0);
 				MethodInvoker start = delegate // 컨트롤은 UI 스레드에서 다룹니다.
 				{
-					listener = new TcpListener(addr, Convert.ToInt32(textBox1.Text));
+					listener = new TcpListener(IPAddress.Any, Convert.ToInt32(textBox1.Text));
 
 					listener.Start();
 					AppendRichText("서버를 시작합니다.\r\n");
@@ -338,8 +337,7 @@ namespace 넷페인트서버
 							mtx.ReleaseMutex();
 							continue;
 						}
-						string voteCode = "";
-						voteCode = str.Substring(2,2);
+						string voteCode = str.Substring(2,2);
 						if(voteCode == "01") // 그림맞추기 게임
 						{
 							str = "50[" + this.ToString().Substring(0,this.ToString().LastIndexOf(':')) + "] 님이 그림맞추기 게임을 제안했습니다.";
@@ -380,8 +378,7 @@ namespace 넷페인트서버
 							mtx.ReleaseMutex();
 							continue;
 						}
-						string voteCode = "";
-						voteCode = str.Substring(2,2);
+						string voteCode = str.Substring(2,2);
 						if(voteCode == "00") //  찬성
 						{
 							Form1.agree++;
